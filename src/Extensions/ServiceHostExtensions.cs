@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Discovery;
+using System.ServiceModel.Web;
+using ZENMETRA.Common.Types.Patterns;
+using ZENMETRA.Common.Utils.Extensions;
+using ZENMETRA.Platform.Services.Client.SharedTypes;
+using ZENMETRA.Platform.Services.Client.Utils;
+using ZENMETRA.Platform.Services.Hosting.Attributes;
+using ZENMETRA.Platform.Services.Hosting.Inspectors;
+using ZENMETRA.Platform.Services.Hosting.Inspectors.Bases;
+using Type = System.Type;
+
+namespace ZENMETRA.Platform.Services.Hosting.Extensions
+{
+    public static class ServiceHostExtensions
+    {
+        public static void AddServiceMetadataBehavior(this ServiceHostBase host)
+        {
+            var isWebProtocol = host is WebServiceHost;
+
+            host.Description.Behaviors.Add(new ServiceMetadataBehavior
+            {
+                HttpGetEnabled = isWebProtocol
+            });
+        }
+
+        public static void AddAuthorizationInspector(this ServiceHostBase host, Type wcfServiceType)
+        {
+            var disableValidateAuthorized = wcfServiceType.GetCustomAttribute<DisableCheckAuthorizedAttribute>(false).NotAssigned();
+            var disableValidateSecureApp = wcfServiceType.GetCustomAttribute<DisableCheckSecureAppAttribute>(false).NotAssigned();
+
+            if (host is WebServiceHost)
+            {
+                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationWebInspector(disableValidateAuthorized, disableValidateSecureApp);
+            }
+            else
+            {
+                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationInspector(disableValidateAuthorized, disableValidateSecureApp);
+            }
+        }
+
+        public static void AddBehaviors(this ServiceHostBase host, Type wcfServiceType)
+        {
+            SetContextInfoDelegate setProcessIdForLog = null;
+
+            if (wcfServiceType.GetCustomAttribute<EnableProcessInfoForLogAttribute>(false).Assigned())
+            {
+                setProcessIdForLog = contextInfo => { NSingleton<ZENMETRA.Common.Types.Utils.Process.NProcess>.Instance().Provider.SetProcessId(contextInfo); };
+            }
+
+
+            if (host is WebServiceHost)
+            {
+                host.Description.Behaviors.Add(new NRestServiceErrorBehaviour { IncludeExceptionDetails = true });
+                host.Description.Behaviors.Add(new NServiceMessageWebInspector(setProcessIdForLog));
+
+                foreach (var endpoint in host.Description.Endpoints)
+                {
+                    foreach (var operationDescription in endpoint.Contract.Operations)
+                    {
+                        operationDescription.Behaviors.Add(new NServiceParameterWebInspector());
+                    }
+                }
+            }
+            else
+            {
+                host.Description.Behaviors.Add(new NServiceMessageInspector(setProcessIdForLog));
+                host.Description.Behaviors.Add(new NServiceErrorBehaviour { IncludeExceptionDetails = true });
+                host.Description.Behaviors.Add(new ServiceDiscoveryBehavior());
+                
+                host.AddServiceEndpoint(new UdpDiscoveryEndpoint());
+            }
+        }
+
+        public static void AddMetadataExchangeEndpoint(this ServiceHostBase host, NServiceBindingInfo bnd, CustomBinding customBinding)
+        {
+            CustomBinding bb = null;
+
+            if (bnd.Binding is NetTcpBinding)
+            {
+                bb = new CustomBinding(MetadataExchangeBindings.CreateMexTcpBinding());
+                bb.Elements.Find<TcpTransportBindingElement>().PortSharingEnabled = true;
+            }
+            else if (bnd.Binding is BasicHttpBinding || bnd.Binding is WSHttpBinding || bnd.Binding is WSDualHttpBinding || bnd.Binding is WebHttpBinding)
+            {
+                bb = new CustomBinding(MetadataExchangeBindings.CreateMexHttpBinding());
+            }
+            else if (bnd.Binding is BasicHttpsBinding)
+            {
+                bb = new CustomBinding(MetadataExchangeBindings.CreateMexHttpsBinding());
+            }
+            else if (bnd.Binding is NetNamedPipeBinding)
+            {
+                bb = new CustomBinding(MetadataExchangeBindings.CreateMexNamedPipeBinding());
+            }
+            else
+            {
+                bb = customBinding;
+            }
+
+            if (bb.Assigned())
+            {
+                ((ServiceHost)host).AddServiceEndpoint(typeof(IMetadataExchange), bb, bnd.ServiceAddress + "/mex");
+            }
+        }
+
+        public static void AddEndpointDiscoveryBehavior(this ServiceEndpoint endPoint, params string[] extraScopes)
+        {
+            var discoveryBehaviour = new EndpointDiscoveryBehavior();
+            discoveryBehaviour.Scopes.Add(NWcfUtils.GetEndpointDiscoveryScopeKey("http://www.vendor.example/ZENMETRA/Services/"));
+            discoveryBehaviour.Scopes.Add(NWcfUtils.GetEndpointDiscoveryScopeKey(Environment.MachineName));
+
+            if (extraScopes.Assigned() && extraScopes.Any())
+            {
+                foreach (var scopeKey in extraScopes)
+                {
+                    if (scopeKey.Assigned())
+                    {
+                        discoveryBehaviour.Scopes.Add(NWcfUtils.GetEndpointDiscoveryScopeKey(scopeKey));
+
+                    }
+                }
+            }
+
+            endPoint.EndpointBehaviors.Add(discoveryBehaviour);
+        }
+    }
+}
