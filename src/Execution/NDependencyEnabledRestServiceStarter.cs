@@ -72,6 +72,12 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
         protected static void AfterSubscriptionHandler(IGenericDependencyCallBack callBack)
         {
+            // Listed once, so that closing the host unsubscribes it.
+            if (!_genericDependencyCallbackList.Contains(callBack))
+            {
+                _genericDependencyCallbackList.Add(callBack);
+            }
+
             // Any method type other than Post is sent as Put.
             var method = callBack.Settings.ResourceSubscribeMethodType ==
                             RestDependencyMethodType.Post ?

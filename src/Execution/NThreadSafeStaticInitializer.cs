@@ -1,9 +1,7 @@
-using ZENMETRA.Common.Config;
 using ZENMETRA.Common.Localization.Resource;
 using ZENMETRA.Common.Types.Patterns;
 using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Utils.Extensions;
-using ZENMETRA.DAL;
 using ZENMETRA.Monitoring.Types.Settings;
 using ZENMETRA.Platform.Services.Hosting.Health;
 using ZENMETRA.Platform.Services.Hosting.ServiceRegistry;

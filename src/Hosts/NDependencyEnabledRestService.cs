@@ -1,7 +1,5 @@
 using System;
 using System.ServiceModel;
-using ZENMETRA.Common.Extensions;
-using ZENMETRA.Common.Utils.Types;
 using ZENMETRA.DAL.Dependency.Enums;
 using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Types.Patterns;

@@ -15,7 +15,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
     using ZENMETRA.Common.Utils.Extensions;
     using ZENMETRA.Common.Utils.Serialization;
     using ZENMETRA.Platform.Services.Client.Utils;
-    using ZENMETRA.Security;
+    using ZENMETRA.Security.OAuth.Enums;
 
     public abstract class NService : INService
     {

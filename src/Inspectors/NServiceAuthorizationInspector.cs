@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using ZENMETRA.Common.Extensions;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Common.Utils.Serialization;
 using ZENMETRA.Platform.Services.Hosting.Inspectors.Bases;

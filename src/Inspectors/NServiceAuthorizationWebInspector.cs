@@ -4,7 +4,6 @@ using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
-using ZENMETRA.Common.Extensions;
 using ZENMETRA.Common.Types.Patterns;
 using ZENMETRA.Common.Utils.Diagnostics.Tracing;
 using ZENMETRA.Common.Utils.Extensions;

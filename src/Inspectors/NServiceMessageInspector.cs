@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using ZENMETRA.Common.Extensions;
 using ZENMETRA.Platform.Services.Hosting.Inspectors.Bases;
 
 namespace ZENMETRA.Platform.Services.Hosting.Inspectors

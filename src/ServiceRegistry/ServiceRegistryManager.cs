@@ -150,7 +150,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry
                         // RegistrationNotFoundException.
                         if (ex is RegistrationNotFoundException || ex.InnerException is RegistrationNotFoundException)
                         {
-                            NSingleton<NTrace>.Instance().Error(string.Format(Translator.Translate(ServicesHostingResources.RegistrationNotFoundError)));
+                            NSingleton<NTrace>.Instance().Error(string.Format(Translator.Translate(ServicesHostingResources.RegistrationNotFoundError), _instanceInfo.HostName));
                             // Replaces the running timer: this one is cancelled, and
                             // Internal_Start registers again and starts a new one. If
                             // re-registration fails, no heartbeat runs afterwards.

@@ -56,6 +56,12 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
 
         protected static void AfterSubscriptionHandler(IGenericDependencyCallBack callBack)
         {
+            // Listed once, so that closing the host unsubscribes it.
+            if (!_genericDependencyCallbackList.Contains(callBack))
+            {
+                _genericDependencyCallbackList.Add(callBack);
+            }
+
             var httpMethod=callBack.Settings.ResourceSubscribeMethodType == RestDependencyMethodType.GET ? HttpMethod.Post : HttpMethod.Put;
 
             var subscribeUrl=callBack.Settings.ResourceBaseAddress + callBack.Settings.ResourceSubscribeApiAddr;

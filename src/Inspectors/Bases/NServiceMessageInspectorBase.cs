@@ -5,7 +5,6 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Threading;
-using ZENMETRA.Common.Extensions;
 using ZENMETRA.Common.Localization.Extensions;
 using ZENMETRA.Common.Localization;
 using ZENMETRA.Common.Types.Patterns;

@@ -108,7 +108,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
             string apiAddr; string op = "GET";
 
             // Any query type not listed here falls through to the vips lookup.
-            if (queryType == ServiceRegistryQueryEnum.AllAppNames) apiAddr = "apps";
+            if (queryType == ServiceRegistryQueryEnum.AllApps) apiAddr = "apps";
             else if (queryType == ServiceRegistryQueryEnum.SpecificApp) apiAddr = "apps/{appID}";
             else if (queryType == ServiceRegistryQueryEnum.SpecificAppInstance) apiAddr = "apps/{appID}/{instanceID}";
             else if (queryType == ServiceRegistryQueryEnum.SpecificSecureVipInstance) apiAddr = "svips/{svipAddress}";
