@@ -123,11 +123,9 @@ namespace ZENMETRA.Platform.Services.Client.SharedTypes
     {
         public NDuplexCallbackInfo(string subscriberInfo, string id)
         {
-            SubscriberInfo = subscriberInfo;
             Id = id;
         }
 
-        public string SubscriberInfo { get; }
         public string Id { get; }
     }
 
