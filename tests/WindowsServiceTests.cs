@@ -96,7 +96,9 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
             {
                 using (var trace = new TraceCapture())
                 {
-                    NWindowsService.StartConsole(starters);
+                    // A starter with no address comes first: its host was never built, and its Stop
+                    // must neither throw nor keep the others from stopping.
+                    NWindowsService.StartConsole(new INWcfServiceStarter[] { new OrderStarter { Address = null }, starters[0], starters[1] });
                     Assert.Contains("Press any key to end program", trace.Text);
                 }
             }

@@ -388,8 +388,8 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
             {
                 // Ensures the host ends up closed even when a hook or Abort threw. Dropping _host
                 // makes the next start build a fresh host.
-                if (Host.State != CommunicationState.Closed)
-                    Host.Close();
+                if (_host.Assigned() && _host.State != CommunicationState.Closed)
+                    _host.Close();
 
                 _host = null;
             }
