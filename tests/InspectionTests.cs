@@ -134,7 +134,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
         [Fact]
         public void WebAuthorizationRefusesUncheckedCallersAndPassesAuthorizedOnes()
         {
-            Assert.Equal("False|Unauthorized|{\"IsAuthenticated\":false,\"ResultType\":1,\"ResultMessage\":null,\"AccessToken\":null}", Call(HttpMethod.Get, "/auth?as=Checked"));
+            Assert.Equal("False|Unauthorized|{\"IsAuthenticated\":false,\"ResultType\":1,\"ResultMessage\":\"Service Base: Invocation parameters must contain Security info\",\"AccessToken\":null}", Call(HttpMethod.Get, "/auth?as=Checked"));
             Assert.StartsWith("True|BadRequest|{\"IsAuthenticated\":true", Call(HttpMethod.Get, "/auth?as=Checked", "Token", "tok-1"));
             Assert.StartsWith("True|BadRequest|{\"IsAuthenticated\":false", Call(HttpMethod.Get, "/auth?as=Unchecked"));
             Assert.Equal("True|BadRequest|", Call(HttpMethod.Get, "/auth?as=GetSwaggerJSon"));
@@ -182,11 +182,14 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
 
             Assert.True(secure(OAuthSecurityInfoSourceType.FromSenderAttr, App));
             Assert.False(secure(OAuthSecurityInfoSourceType.FromSenderAttr, other));
-            Assert.True(secure(OAuthSecurityInfoSourceType.ParameterHeader, other));
+            Assert.False(secure(OAuthSecurityInfoSourceType.ParameterHeader, other));
+            Assert.True(secure(OAuthSecurityInfoSourceType.OAuthTokenProvider, App));
+            Assert.False(secure(OAuthSecurityInfoSourceType.OAuthTokenProvider, other));
+            Assert.False(secure(OAuthSecurityInfoSourceType.NotFound, App));
             Assert.False(secure(OAuthSecurityInfoSourceType.InvalidRequest, App));
 
             string reason;
-            Assert.False(method.IsSecureApp(new OAuthSecurityInfoResult { SourceType = OAuthSecurityInfoSourceType.FromSenderAttr, SecurityId = Guid.NewGuid() }, out reason));
+            Assert.False(method.IsSecureApp(new OAuthSecurityInfoResult { SourceType = OAuthSecurityInfoSourceType.ParameterHeader, SecurityId = Guid.NewGuid() }, out reason));
             Assert.StartsWith(" (Unknown application", reason);
             Assert.False(method.IsSecureApp(null, out reason));
         }
@@ -219,7 +222,8 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
                 OAuthIdentityManager.OnGetToken = null;
             }
 
-            Assert.Equal(new[] { "from-handler", "mehmet", "ParameterHeader", id.ToString(), "", "" }, who.Skip(3));
+            // The IdentityInfo header is not trusted: the user comes from the token alone.
+            Assert.Equal(new[] { "from-handler", "", "ParameterHeader", id.ToString(), "", "" }, who.Skip(3));
         }
 
         [Fact]

@@ -13,7 +13,6 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
 {
     using ZENMETRA.Common.Types.Patterns;
     using ZENMETRA.Common.Utils.Extensions;
-    using ZENMETRA.Common.Utils.Serialization;
     using ZENMETRA.Platform.Services.Client.Utils;
     using ZENMETRA.Security.OAuth.Enums;
 
@@ -71,14 +70,6 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
 
         public static OAuthIdentityResult GetUserInfo()
         {
-            var identity = NWcfUtils.FromHeader("IdentityInfo");
-
-            if (identity.Assigned())
-            {
-                return NSerializer.JSONSimple.Deserialize<OAuthIdentityResult>(identity);
-            }
-
-
             return OAuthIdentityManager.GetIdentityInfo(GetToken(), false);
         }
 

@@ -53,7 +53,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
                     if (!method.IsSecureApp(securityInfo, out sourceAtt))
                     {
                         accessTokenResult.IsAuthenticated = false;
-                        if (securityInfo.SourceType == OAuthSecurityInfoSourceType.InvalidRequest)
+                        if (securityInfo.SourceType == OAuthSecurityInfoSourceType.InvalidRequest || securityInfo.SourceType == OAuthSecurityInfoSourceType.NotFound)
                         {
                             accessTokenResult.ResultType = OAuthResultType.SECURITY_INFO_NOT_FOUND;
                             accessTokenResult.ResultMessage = Translator.Translate(ServicesHostingResources.SecurityInfoNotFound, true) + sourceAtt;
@@ -180,7 +180,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
             if (securityInfo.NotAssigned())
                 return false;
 
-            if (securityInfo.SourceType == OAuthSecurityInfoSourceType.FromSenderAttr)
+            if (securityInfo.SourceType == OAuthSecurityInfoSourceType.ParameterHeader || securityInfo.SourceType == OAuthSecurityInfoSourceType.FromSenderAttr)
             {
                 OAuthValidateSecurityInfoRequest r = new OAuthValidateSecurityInfoRequest
                 {
@@ -194,17 +194,17 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
                     message = String.Format(" ({0})", result.ResultMessage);
                 if (!result.IsValidated)
                     return false;
-
-                if (SecurityIds.Assigned() && SecurityIds.Count > 0)
-                {
-                    if (securityInfo.SecurityId.Assigned())
-                        return SecurityIds.Contains(securityInfo.SecurityId.Value);
-                    else
-                        return false;
-                }
             }
-            else if (securityInfo.SourceType == OAuthSecurityInfoSourceType.InvalidRequest)
+            else if (securityInfo.SourceType == OAuthSecurityInfoSourceType.InvalidRequest || securityInfo.SourceType == OAuthSecurityInfoSourceType.NotFound)
                 return false;
+
+            if (SecurityIds.Assigned() && SecurityIds.Count > 0)
+            {
+                if (securityInfo.SecurityId.Assigned())
+                    return SecurityIds.Contains(securityInfo.SecurityId.Value);
+                else
+                    return false;
+            }
             return true;
         }
     }
