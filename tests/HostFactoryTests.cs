@@ -117,11 +117,11 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
 
                 GenericDependencyHelper.Subscribe(callBack);
                 var subscribe = remote.Received.Single();
-                Assert.Equal("POST", subscribe.Method);
+                Assert.Equal("PUT", subscribe.Method);
                 Assert.Equal("http://127.0.0.1:9003/App/", (string)JObject.Parse(subscribe.Body)["callbackBaseAddr"]);
 
                 host.Close();
-                Assert.Equal("PUT", remote.Received.Last().Method);
+                Assert.Equal("POST", remote.Received.Last().Method);
                 Assert.Equal("/unsubscribe", remote.Received.Last().PathAndQuery);
             }
             finally

@@ -50,6 +50,11 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
             _genericDependencyCallbackList.ForEach(t => AfterUnSubscriptionHandler(t));
 
+            // Removed here so that the next BeforeHostOpen adds them once again.
+            GenericDependencyHelper.AfterSubscription -= AfterSubscriptionHandler;
+            GenericDependencyHelper.AfterUnsubscription -= AfterUnSubscriptionHandler;
+            GenericDependencyHelper.IsAlive -= IsAliveHandler;
+
             OnAfterHostClose(host);
         }
 

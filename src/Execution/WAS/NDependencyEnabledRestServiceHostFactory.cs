@@ -42,6 +42,10 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
 
             _genericDependencyCallbackList.ForEach(t => AfterUnSubscriptionHandler(t));
 
+            // Removed here so that the next BeforeCreateHost adds them once again.
+            GenericDependencyHelper.AfterSubscription -= AfterSubscriptionHandler;
+            GenericDependencyHelper.AfterUnsubscription -= AfterUnSubscriptionHandler;
+
             OnHostClosed();
         }
 
@@ -62,7 +66,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
                 _genericDependencyCallbackList.Add(callBack);
             }
 
-            var httpMethod=callBack.Settings.ResourceSubscribeMethodType == RestDependencyMethodType.GET ? HttpMethod.Post : HttpMethod.Put;
+            var httpMethod=callBack.Settings.ResourceSubscribeMethodType == RestDependencyMethodType.Post ? HttpMethod.Post : HttpMethod.Put;
 
             var subscribeUrl=callBack.Settings.ResourceBaseAddress + callBack.Settings.ResourceSubscribeApiAddr;
 
@@ -80,7 +84,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
         }
         protected static void AfterUnSubscriptionHandler(IGenericDependencyCallBack callBack)
         {
-            var httpMethod = callBack.Settings.ResourceUnsubscribeMethodType == RestDependencyMethodType.GET ? HttpMethod.Post : HttpMethod.Put;
+            var httpMethod = callBack.Settings.ResourceUnsubscribeMethodType == RestDependencyMethodType.Post ? HttpMethod.Post : HttpMethod.Put;
 
             var unSubscribeUrl = callBack.Settings.ResourceBaseAddress + callBack.Settings.ResourceUnsubscribeApiAddr;
 
