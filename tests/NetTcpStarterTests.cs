@@ -69,7 +69,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
     public class RetryingStarter : NWcfServiceStarter<RetryingStarter, OrderService, INService>, INConnectionControl
     {
         public int Connects;
-        public readonly ManualResetEventSlim Opening = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Opening = new ManualResetEventSlim(), Connecting = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
 
         protected override string GetEndpointAddress()
         {
@@ -91,9 +91,24 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
             Opening.Set();
         }
 
+        /// <summary>
+        /// Refuses the first call and throws at the second; the fifth waits for Release.
+        /// </summary>
         public bool Connect()
         {
-            return Interlocked.Increment(ref Connects) > 2;
+            var call = Interlocked.Increment(ref Connects);
+            if (call == 2)
+            {
+                throw new InvalidOperationException("network down");
+            }
+
+            if (call == 5)
+            {
+                Connecting.Set();
+                Release.Wait();
+            }
+
+            return call == 3 || call == 5;
         }
 
         public string GetName()
@@ -170,12 +185,21 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
                 Assert.True(((INWcfServiceStarter)starter).Start());
                 Assert.False(starter.Opening.IsSet);
 
+                // A tick whose Connect threw schedules the next one.
                 Assert.True(starter.Opening.Wait(10000));
                 Assert.Equal(3, starter.Connects);
-                Assert.Contains("Settings provider connection error", trace.Text);
+                Assert.Contains("network down", trace.Text);
             }
 
             ((INWcfServiceStarter)starter).Stop();
+
+            // A tick still inside Connect when Stop runs opens nothing afterwards.
+            starter.Opening.Reset();
+            Assert.True(((INWcfServiceStarter)starter).Start());
+            Assert.True(starter.Connecting.Wait(10000));
+            ((INWcfServiceStarter)starter).Stop();
+            starter.Release.Set();
+            Assert.False(starter.Opening.Wait(1000));
         }
 
         [Fact]

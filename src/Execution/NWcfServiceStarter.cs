@@ -248,7 +248,13 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                 if (connectionControlProvider.Assigned() &&
                     connectionControlProvider.Connect())
                 {
-                    StartService();
+                    // Stop drops the timer under this lock, so a tick that outlived Stop opens
+                    // nothing.
+                    lock (_lock)
+                    {
+                        if (_startTimer.Assigned())
+                            StartService();
+                    }
                 }
                 else
                 {
@@ -259,14 +265,20 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                         (_startTimerInterval / 1000).ToString())
                         , false);
 
-                    // Schedule the next attempt. An exception thrown in this handler is logged and
-                    // the timer is not restarted.
+                    // Schedule the next attempt.
                     _startTimer.Start();
                 }
             }
             catch (Exception ex)
             {
                 NTrace.Instance().Error(ex, false);
+
+                // A failed attempt schedules the next one too, unless Stop dropped the timer.
+                lock (_lock)
+                {
+                    if (_startTimer.Assigned())
+                        _startTimer.Start();
+                }
             }
         }
 
@@ -365,10 +377,13 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                 ClearLastError();
 
                 // Disposing the retry timer keeps a pending tick from opening the host after Stop.
-                if (_startTimer.Assigned())
+                lock (_lock)
                 {
-                    _startTimer.Dispose();
-                    _startTimer = null;
+                    if (_startTimer.Assigned())
+                    {
+                        _startTimer.Dispose();
+                        _startTimer = null;
+                    }
                 }
 
                 BeforeHostClose(Host);
