@@ -91,13 +91,14 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
             using (var registry = new RecordingServer { Status = 204 })
             {
                 var provider = new EurekaServiceRegistryProvider(new ServiceRegistrySettings { ServiceRegistryAddr = registry.Url, EvictionDurationInSecs = 45 });
-                var info = new ServiceRegistryInstanceInfo { AppName = "ORDERS", HostName = "srv1", VipAddress = "api" };
+                var info = new ServiceRegistryInstanceInfo { AppName = "ORDERS", HostName = "srv1", VipAddress = "api", HealthCheckUrl = "http://srv1/ping?a=1&b=2" };
                 provider.RegisterService(info);
 
                 var body = XElement.Parse(registry.Received.Single().Body);
                 Assert.Equal("/apps/ORDERS", registry.Received.Single().PathAndQuery);
                 Assert.Equal("srv1:api:2023", (string)body.Element("instanceId"));
                 Assert.Equal("srv1", (string)body.Element("hostName"));
+                Assert.Equal("http://srv1/ping?a=1&b=2", (string)body.Element("healthCheckUrl"));
                 Assert.Equal("2023", (string)body.Element("port"));
                 Assert.Equal("45", (string)body.Element("leaseInfo").Element("evictionDurationInSecs"));
                 Assert.Equal("WcfService", (string)body.Element("dataCenterInfo").Element("metadata").Element("instance-type"));

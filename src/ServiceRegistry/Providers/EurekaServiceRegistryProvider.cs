@@ -3,6 +3,7 @@ using ZENMETRA.Common.Utils.Serialization;
 using ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Exceptions;
 using ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Settings;
 using ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers;
+using System.Security;
 using System.Text;
 using System.Net.Http;
 using System.Net;
@@ -157,8 +158,8 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         /// <param name="svcInfo"></param>
         public override void UpdateMetadata(string key, string value, ServiceRegistryInstanceInfo svcInfo)
         {  
-            // The key and value are placed into the query string as passed.
-            string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}/metadata?"+key+"="+value, svcInfo);
+            // The key and value are URL-encoded into the query string.
+            string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}/metadata?"+WebUtility.UrlEncode(key)+"="+WebUtility.UrlEncode(value), svcInfo);
             string op = "PUT";
             DoHttpCall(svcInfo, apiAddr, op).Wait();
         }
@@ -236,22 +237,22 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         }
         /// <summary>
         /// Port, SecurePort and the eviction duration are formatted with ToString. The eviction
-        /// duration comes from the settings, not from svcInfo.
+        /// duration comes from the settings, not from svcInfo. Text values are XML-escaped.
         /// </summary>
         private string BindSvcInfoToPostData(string postData, ServiceRegistryInstanceInfo svcInfo)
         {
-           postData = postData.Replace("{instanceId}", svcInfo.InstanceId)
-                               .Replace("{hostName}", svcInfo.HostName)
-                               .Replace("{instanceType}", svcInfo.DatacenterInstanceType)
-                               .Replace("{healthCheckUrl}", svcInfo.HealthCheckUrl)
-                               .Replace("{homePageUrl}", svcInfo.HomePageUrl)
-                               .Replace("{ipAddr}", svcInfo.IpAddr)
+           postData = postData.Replace("{instanceId}", SecurityElement.Escape(svcInfo.InstanceId))
+                               .Replace("{hostName}", SecurityElement.Escape(svcInfo.HostName))
+                               .Replace("{instanceType}", SecurityElement.Escape(svcInfo.DatacenterInstanceType))
+                               .Replace("{healthCheckUrl}", SecurityElement.Escape(svcInfo.HealthCheckUrl))
+                               .Replace("{homePageUrl}", SecurityElement.Escape(svcInfo.HomePageUrl))
+                               .Replace("{ipAddr}", SecurityElement.Escape(svcInfo.IpAddr))
                                .Replace("{port}", svcInfo.Port.ToString())
-                               .Replace("{statusPageUrl}", svcInfo.StatusPageUrl)
+                               .Replace("{statusPageUrl}", SecurityElement.Escape(svcInfo.StatusPageUrl))
                                .Replace("{securePort}", svcInfo.SecurePort.ToString())
-                               .Replace("{appID}", svcInfo.AppName)
-                               .Replace("{vipAddress}", svcInfo.VipAddress)
-                               .Replace("{svipAddress}", svcInfo.SVipAddress)
+                               .Replace("{appID}", SecurityElement.Escape(svcInfo.AppName))
+                               .Replace("{vipAddress}", SecurityElement.Escape(svcInfo.VipAddress))
+                               .Replace("{svipAddress}", SecurityElement.Escape(svcInfo.SVipAddress))
                                .Replace("{evictionDurationInSecs}", _settings.EvictionDurationInSecs.ToString());
            return postData;
         }
