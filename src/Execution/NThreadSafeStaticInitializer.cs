@@ -111,13 +111,12 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution {
                     return; //double logic, process can enter write lock when there is no need
                 }
                 traceLocker.EnterWriteLock();
-                // Any RootPath set inside DoInitializeTrace is replaced by the base directory
-                // below.
-                DoInitializeTrace();
                 //default root path is current patform
                 NTrace.RootPath = AppDomain.CurrentDomain.BaseDirectory;
+                // A RootPath set inside DoInitializeTrace replaces the default above.
+                DoInitializeTrace();
 
-                // Configure runs after RootPath is assigned, so it uses the base directory.
+                // Configure runs after RootPath is assigned, so it uses the path in force.
                 NSingleton<NTrace>.Instance().Configure(true);
                 this.traceConfigured = true;
             } finally {

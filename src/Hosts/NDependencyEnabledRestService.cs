@@ -48,7 +48,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
             {
                 #region entegrasyon işlemi
 
-                switch (operationtype.ToLowerInvariant())
+                switch (operationtype?.ToLowerInvariant())
                 {
                     case "insert":
                         GenericDependencyHelper.ChangeOccured(subscriberIdAsGuid, DependencyNotificationInfo.INSERT, changedItemsAsDataTable, nameof(NDependencyEnabledRestService));
@@ -96,7 +96,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
             if (result.NotAssigned())
             {
                 #region Entegrasyon İşlemi
-                switch (operationtype.ToLowerInvariant())
+                switch (operationtype?.ToLowerInvariant())
                 {
                     case "insert":
                         GenericDependencyHelper.ChangeOccured(table, DependencyNotificationInfo.INSERT, changedItemsAsDataTable, nameof(NDependencyEnabledRestService));

@@ -32,10 +32,12 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
         public virtual Object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
         {
             string langHeader = FromHeader("Lang");
+            LanguageTypeEnum language;
 
-            if (langHeader.Assigned())
+            // A value that names no language keeps the current culture.
+            if (langHeader.Assigned() && Enum.TryParse(langHeader, out language))
             {
-                Thread.CurrentThread.CurrentUICulture = LocalizationExtensions.ToCultureInfo((LanguageTypeEnum)Enum.Parse(typeof(LanguageTypeEnum), langHeader));
+                Thread.CurrentThread.CurrentUICulture = LocalizationExtensions.ToCultureInfo(language);
             }
 
             if (_contextInfoMethod.Assigned())
