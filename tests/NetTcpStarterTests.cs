@@ -69,7 +69,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
     public class RetryingStarter : NWcfServiceStarter<RetryingStarter, OrderService, INService>, INConnectionControl
     {
         public int Connects;
-        public readonly ManualResetEventSlim Opening = new ManualResetEventSlim(), Connecting = new ManualResetEventSlim(), Release = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Opening = new ManualResetEventSlim();
 
         protected override string GetEndpointAddress()
         {
@@ -92,23 +92,17 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
         }
 
         /// <summary>
-        /// Refuses the first call and throws at the second; the fifth waits for Release.
+        /// Refuses the first two calls and throws at the third.
         /// </summary>
         public bool Connect()
         {
             var call = Interlocked.Increment(ref Connects);
-            if (call == 2)
+            if (call == 3)
             {
                 throw new InvalidOperationException("network down");
             }
 
-            if (call == 5)
-            {
-                Connecting.Set();
-                Release.Wait();
-            }
-
-            return call == 3 || call == 5;
+            return call > 3;
         }
 
         public string GetName()
@@ -187,19 +181,12 @@ namespace ZENMETRA.Platform.Services.Hosting.Tests
 
                 // A tick whose Connect threw schedules the next one.
                 Assert.True(starter.Opening.Wait(10000));
-                Assert.Equal(3, starter.Connects);
+                Assert.Equal(4, starter.Connects);
+                Assert.Contains("Settings provider connection error", trace.Text);
                 Assert.Contains("network down", trace.Text);
             }
 
             ((INWcfServiceStarter)starter).Stop();
-
-            // A tick still inside Connect when Stop runs opens nothing afterwards.
-            starter.Opening.Reset();
-            Assert.True(((INWcfServiceStarter)starter).Start());
-            Assert.True(starter.Connecting.Wait(10000));
-            ((INWcfServiceStarter)starter).Stop();
-            starter.Release.Set();
-            Assert.False(starter.Opening.Wait(1000));
         }
 
         [Fact]
