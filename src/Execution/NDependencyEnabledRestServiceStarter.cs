@@ -97,7 +97,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                 return;
             }
 
-            GenericDependecyRestUtils.DoRestOperation(callBack
+            GenericDependencyRestUtils.DoRestOperation(callBack
                 , method
                 , GetSelfRestServiceAddr()
                 , addr
@@ -120,7 +120,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                 return;
             }
 
-            GenericDependecyRestUtils.DoRestOperation(callBack
+            GenericDependencyRestUtils.DoRestOperation(callBack
                 , method
                 , GetSelfRestServiceAddr()
                 , addr
@@ -130,9 +130,9 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
         private static string GetSelfRestServiceAddr()
         {
-            var handler = (object)NSingleton<TInstance>.Instance() as NDependencyEnabledRestServiceStarter<TInstance, TWcfService, TWcfInterface>;
+            var starter = (object)NSingleton<TInstance>.Instance() as NDependencyEnabledRestServiceStarter<TInstance, TWcfService, TWcfInterface>;
 
-            var address = handler.GetEndpointAddress();
+            var address = starter.GetEndpointAddress();
 
             address = address.Replace("/restservice.svc", "");
 
@@ -141,7 +141,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
                 address = address.Substring(0, address.LastIndexOf("api"));
             }
 
-            var protocol = handler.GetProtocol();
+            var protocol = starter.GetProtocol();
             if (!address.StartsWith(protocol.Replace(":", "")))
             {
                 address = protocol + address;

@@ -51,14 +51,14 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
             // Zero must return here, because ParallelOptions rejects a MaxDegreeOfParallelism of 0
             // with an ArgumentOutOfRangeException.
-            var CBCount = CallbackDict.Keys.Count;
+            var callbackCount = CallbackDict.Keys.Count;
 
-            if (CBCount == 0)
+            if (callbackCount == 0)
                 return;
 
             var parallelOptions = new ParallelOptions();
             // One worker per callback, so a slow client does not hold up the calls to the others.
-            parallelOptions.MaxDegreeOfParallelism = CBCount;
+            parallelOptions.MaxDegreeOfParallelism = callbackCount;
             
             // Keys is a snapshot, so removing entries inside the loop does not disturb the
             // enumeration.

@@ -31,16 +31,16 @@ namespace ZENMETRA.Platform.Services.Hosting.Extensions
 
         public static void AddAuthorizationInspector(this ServiceHostBase host, Type wcfServiceType)
         {
-            var disableValidateAuthorized = wcfServiceType.GetCustomAttribute<DisableCheckAuthorizedAttribute>(false).NotAssigned();
-            var disableValidateSecureApp = wcfServiceType.GetCustomAttribute<DisableCheckSecureAppAttribute>(false).NotAssigned();
+            var checkAuthorized = wcfServiceType.GetCustomAttribute<DisableCheckAuthorizedAttribute>(false).NotAssigned();
+            var checkSecureApp = wcfServiceType.GetCustomAttribute<DisableCheckSecureAppAttribute>(false).NotAssigned();
 
             if (host is WebServiceHost)
             {
-                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationWebInspector(disableValidateAuthorized, disableValidateSecureApp);
+                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationWebInspector(checkAuthorized, checkSecureApp);
             }
             else
             {
-                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationInspector(disableValidateAuthorized, disableValidateSecureApp);
+                host.Authorization.ServiceAuthorizationManager = new NServiceAuthorizationInspector(checkAuthorized, checkSecureApp);
             }
         }
 
@@ -79,33 +79,33 @@ namespace ZENMETRA.Platform.Services.Hosting.Extensions
 
         public static void AddMetadataExchangeEndpoint(this ServiceHostBase host, NServiceBindingInfo bnd, CustomBinding customBinding)
         {
-            CustomBinding bb = null;
+            CustomBinding mexBinding = null;
 
             if (bnd.Binding is NetTcpBinding)
             {
-                bb = new CustomBinding(MetadataExchangeBindings.CreateMexTcpBinding());
-                bb.Elements.Find<TcpTransportBindingElement>().PortSharingEnabled = true;
+                mexBinding = new CustomBinding(MetadataExchangeBindings.CreateMexTcpBinding());
+                mexBinding.Elements.Find<TcpTransportBindingElement>().PortSharingEnabled = true;
             }
             else if (bnd.Binding is BasicHttpBinding || bnd.Binding is WSHttpBinding || bnd.Binding is WSDualHttpBinding || bnd.Binding is WebHttpBinding)
             {
-                bb = new CustomBinding(MetadataExchangeBindings.CreateMexHttpBinding());
+                mexBinding = new CustomBinding(MetadataExchangeBindings.CreateMexHttpBinding());
             }
             else if (bnd.Binding is BasicHttpsBinding)
             {
-                bb = new CustomBinding(MetadataExchangeBindings.CreateMexHttpsBinding());
+                mexBinding = new CustomBinding(MetadataExchangeBindings.CreateMexHttpsBinding());
             }
             else if (bnd.Binding is NetNamedPipeBinding)
             {
-                bb = new CustomBinding(MetadataExchangeBindings.CreateMexNamedPipeBinding());
+                mexBinding = new CustomBinding(MetadataExchangeBindings.CreateMexNamedPipeBinding());
             }
             else
             {
-                bb = customBinding;
+                mexBinding = customBinding;
             }
 
-            if (bb.Assigned())
+            if (mexBinding.Assigned())
             {
-                ((ServiceHost)host).AddServiceEndpoint(typeof(IMetadataExchange), bb, bnd.ServiceAddress + "/mex");
+                ((ServiceHost)host).AddServiceEndpoint(typeof(IMetadataExchange), mexBinding, bnd.ServiceAddress + "/mex");
             }
         }
 

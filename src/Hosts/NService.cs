@@ -75,10 +75,10 @@ namespace ZENMETRA.Platform.Services.Hosting.Hosts
 
         public static string GetToken()
         {
-            var tokenBy = NWcfUtils.GetTokenFromHeader();
-            if (tokenBy.Assigned())
+            var token = NWcfUtils.GetTokenFromHeader();
+            if (token.Assigned())
             {
-                return tokenBy;
+                return token;
             }
 
             var oAuthTokenResult=OAuthIdentityManager.Fire_OnGetToken();

@@ -56,7 +56,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry
                 {
                     _settings = settings;
                     _instanceInfo = instanceInfo;
-                    _provider = ServiceRegisteryProviderFactory.CreateServiceProvider(settings);
+                    _provider = ServiceRegistryProviderFactory.CreateServiceProvider(settings);
                     // Internal_Start reports failure by returning false rather than throwing, so
                     // this catch only sees errors from the assignments and the factory.
                     if (Internal_Start()) _operationsStarted = true; 

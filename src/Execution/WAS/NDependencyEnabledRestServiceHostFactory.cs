@@ -78,7 +78,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
             }
 
             
-            GenericDependecyRestUtils.DoRestOperation(callBack,httpMethod,GetSelfRestServiceAddr(),subscribeUrl, GetHeaderParameters(callBack),2);
+            GenericDependencyRestUtils.DoRestOperation(callBack,httpMethod,GetSelfRestServiceAddr(),subscribeUrl, GetHeaderParameters(callBack),2);
 
 
         }
@@ -94,7 +94,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
 
                 return;
             }
-            GenericDependecyRestUtils.DoRestOperation(callBack, httpMethod, GetSelfRestServiceAddr(), unSubscribeUrl, GetHeaderParameters(callBack), 2);
+            GenericDependencyRestUtils.DoRestOperation(callBack, httpMethod, GetSelfRestServiceAddr(), unSubscribeUrl, GetHeaderParameters(callBack), 2);
 
         }
 

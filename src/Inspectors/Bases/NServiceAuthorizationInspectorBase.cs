@@ -45,24 +45,24 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
                 OAuthIdentityResult tokenResult = null;
 
                 method = GetMethodInfo(operationContext);
-                if (_checkSecureApp && method.Assigned() && method.ChecSecureApp)
+                if (_checkSecureApp && method.Assigned() && method.CheckSecureApp)
                 {
                     #region security-info validation
-                    String sourceAtt = String.Empty;
+                    String validationMessage = String.Empty;
                     OAuthSecurityInfoResult securityInfo = NService.GetSecurityInfo(out tokenResult);
-                    if (!method.IsSecureApp(securityInfo, out sourceAtt))
+                    if (!method.IsSecureApp(securityInfo, out validationMessage))
                     {
                         accessTokenResult.IsAuthenticated = false;
                         if (securityInfo.SourceType == OAuthSecurityInfoSourceType.InvalidRequest || securityInfo.SourceType == OAuthSecurityInfoSourceType.NotFound)
                         {
                             accessTokenResult.ResultType = OAuthResultType.SECURITY_INFO_NOT_FOUND;
-                            accessTokenResult.ResultMessage = Translator.Translate(ServicesHostingResources.SecurityInfoNotFound, true) + sourceAtt;
+                            accessTokenResult.ResultMessage = Translator.Translate(ServicesHostingResources.SecurityInfoNotFound, true) + validationMessage;
                         }
 
                         else
                         {
                             accessTokenResult.ResultType = OAuthResultType.APP_AUTHENTICATION_FAILED;
-                            accessTokenResult.ResultMessage = Translator.Translate(ServicesHostingResources.AppAuthenticationFailed, true) + sourceAtt;
+                            accessTokenResult.ResultMessage = Translator.Translate(ServicesHostingResources.AppAuthenticationFailed, true) + validationMessage;
                         }
 
                         SetUnauthorizedResult();
@@ -127,15 +127,15 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
                         Dictionary<string, MethodInfo> methodInfoDict = new Dictionary<string, MethodInfo>();
                         foreach (System.Reflection.MethodInfo methodInfo in operationContext.Host.Description.ServiceType.GetMethods().Where(m => m.IsPublic))
                         {
-                            MethodInfo sai = new MethodInfo(methodInfo.Name);
-                            sai.CheckAuthorized = methodInfo.GetCustomAttributes(typeof(DisableCheckAuthorizedAttribute), true).FirstOrDefault().NotAssigned();
-                            sai.ChecSecureApp = methodInfo.GetCustomAttributes(typeof(DisableCheckSecureAppAttribute), true).FirstOrDefault().NotAssigned();
+                            MethodInfo info = new MethodInfo(methodInfo.Name);
+                            info.CheckAuthorized = methodInfo.GetCustomAttributes(typeof(DisableCheckAuthorizedAttribute), true).FirstOrDefault().NotAssigned();
+                            info.CheckSecureApp = methodInfo.GetCustomAttributes(typeof(DisableCheckSecureAppAttribute), true).FirstOrDefault().NotAssigned();
                             var appAtt = (AppSpecificMethodAttribute)methodInfo.GetCustomAttributes(typeof(AppSpecificMethodAttribute), true).FirstOrDefault();
                             if (appAtt.Assigned())
                             {
-                                sai.SecurityIds = appAtt.SecurityIdList;
+                                info.SecurityIds = appAtt.SecurityIdList;
                             }
-                            methodInfoDict.Add(methodInfo.Name, sai);
+                            methodInfoDict.Add(methodInfo.Name, info);
                         }
                         _methodInfoDict = methodInfoDict;
                     }
@@ -164,14 +164,14 @@ namespace ZENMETRA.Platform.Services.Hosting.Inspectors.Bases
     {
         public string Name { get; set; }
         public bool CheckAuthorized { get; set; }
-        public bool ChecSecureApp { get; set; }
+        public bool CheckSecureApp { get; set; }
         public List<Guid> SecurityIds { get; set; }
 
         public MethodInfo(string name)
         {
             Name = name;
             CheckAuthorized = false;
-            ChecSecureApp = false;
+            CheckSecureApp = false;
         }
 
         public bool IsSecureApp(OAuthSecurityInfoResult securityInfo, out String message)

@@ -17,7 +17,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
     /// <summary>
     /// This class implements Service Register Provider Integration
     /// </summary>
-    internal class EurekaServiceRegistryProvider : ServiceRegisteryProviderBase
+    internal class EurekaServiceRegistryProvider : ServiceRegistryProviderBase
     {
         /// <summary>
         /// Registration body for POST apps/{appID}. BindSvcInfoToPostData fills the brace

@@ -12,7 +12,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry
     /// <summary>
     /// Factory class for creation service registery provider object
     /// </summary>
-    internal class ServiceRegisteryProviderFactory
+    internal class ServiceRegistryProviderFactory
     {
         /// <summary>
         /// Factory method for creating service registry provider instance

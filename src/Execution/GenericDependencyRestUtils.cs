@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 using ZENMETRA.DAL.Dependency.Base;
 
 namespace ZENMETRA.Platform.Services.Hosting.Execution {
-    internal class GenericDependecyRestUtils {
+    internal class GenericDependencyRestUtils {
         internal class RestSubscriptionInfo {
             public IGenericDependencyCallBack parameters { get; set; }
             public string callbackBaseAddr { get; set; }
@@ -81,14 +81,14 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution {
 
             // The async call runs on a pool thread and the caller blocks until it finishes; a
             // failure there surfaces as an AggregateException from Wait.
-            var rst = Task.Run(() => {
+            var callTask = Task.Run(() => {
                 var task = _restClient.CallRestServiceAsync<string>(param);
                 task.Wait();
 
                 serviceResponse = task.Result;
             });
 
-            rst.Wait();
+            callTask.Wait();
             
             return serviceResponse;
         }

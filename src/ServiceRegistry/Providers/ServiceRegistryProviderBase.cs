@@ -7,11 +7,11 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
     /// Holds the settings given at construction for subclasses, which must implement every registry
     /// operation.
     /// </summary>
-    internal abstract class ServiceRegisteryProviderBase : IServiceRegistryProvider
+    internal abstract class ServiceRegistryProviderBase : IServiceRegistryProvider
     {
         protected ServiceRegistrySettings _settings;
 
-        public ServiceRegisteryProviderBase(ServiceRegistrySettings settings)
+        public ServiceRegistryProviderBase(ServiceRegistrySettings settings)
         {
             // Stored as given; null is not rejected here.
             _settings = settings;
