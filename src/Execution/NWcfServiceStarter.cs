@@ -302,36 +302,36 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
         {
             add
             {
-                AfterStartServiceHandler afterStartServiceHandler = _afterStartService;
+                AfterStartServiceHandler current = _afterStartService;
 
-                AfterStartServiceHandler obj;
+                AfterStartServiceHandler expected;
 
                 do
                 {
-                    obj = afterStartServiceHandler;
-                    var value2 = (AfterStartServiceHandler)System.Delegate.Combine(obj, value);
+                    expected = current;
+                    var combined = (AfterStartServiceHandler)System.Delegate.Combine(expected, value);
 
-                    afterStartServiceHandler = System.Threading.Interlocked.CompareExchange(ref _afterStartService, value2, obj);
+                    current = System.Threading.Interlocked.CompareExchange(ref _afterStartService, combined, expected);
                 }
 
-                while (afterStartServiceHandler != obj);
+                while (current != expected);
             }
             remove
             {
-                AfterStartServiceHandler afterStartServiceHandler = _afterStartService;
+                AfterStartServiceHandler current = _afterStartService;
 
-                AfterStartServiceHandler obj;
+                AfterStartServiceHandler expected;
 
                 do
                 {
-                    obj = afterStartServiceHandler;
+                    expected = current;
 
-                    var value2 = (AfterStartServiceHandler)System.Delegate.Remove(obj, value);
+                    var remaining = (AfterStartServiceHandler)System.Delegate.Remove(expected, value);
 
-                    afterStartServiceHandler = System.Threading.Interlocked.CompareExchange(ref _afterStartService, value2, obj);
+                    current = System.Threading.Interlocked.CompareExchange(ref _afterStartService, remaining, expected);
                 }
 
-                while (afterStartServiceHandler != obj);
+                while (current != expected);
             }
         }
 

@@ -35,25 +35,25 @@ namespace ZENMETRA.Platform.Services.Hosting.WinServices
         {
             add
             {
-                var afOnEvent = fInitializationCompleted;
-                InitializationCompleted lvOnEvent;
+                var current = fInitializationCompleted;
+                InitializationCompleted expected;
                 do
                 {
-                    lvOnEvent = afOnEvent;
-                    var lvNewValue = (InitializationCompleted)Delegate.Combine(lvOnEvent, value);
-                    afOnEvent = Interlocked.CompareExchange(ref fInitializationCompleted, lvNewValue, lvOnEvent);
-                } while (afOnEvent != lvOnEvent);
+                    expected = current;
+                    var combined = (InitializationCompleted)Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange(ref fInitializationCompleted, combined, expected);
+                } while (current != expected);
             }
             remove
             {
-                var afOnEvent = fInitializationCompleted;
-                InitializationCompleted lvOnEvent;
+                var current = fInitializationCompleted;
+                InitializationCompleted expected;
                 do
                 {
-                    lvOnEvent = afOnEvent;
-                    var lvNewValue = (InitializationCompleted)Delegate.Remove(lvOnEvent, value);
-                    afOnEvent = Interlocked.CompareExchange(ref fInitializationCompleted, lvNewValue, lvOnEvent);
-                } while (afOnEvent != lvOnEvent);
+                    expected = current;
+                    var remaining = (InitializationCompleted)Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange(ref fInitializationCompleted, remaining, expected);
+                } while (current != expected);
             }
         }
 
