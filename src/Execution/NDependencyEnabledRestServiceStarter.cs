@@ -130,7 +130,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
         private static string GetSelfRestServiceAddr()
         {
-            var starter = (object)NSingleton<TInstance>.Instance() as NDependencyEnabledRestServiceStarter<TInstance, TWcfService, TWcfInterface>;
+            var starter = NSingleton<TInstance>.Instance() as NDependencyEnabledRestServiceStarter<TInstance, TWcfService, TWcfInterface>;
 
             var address = starter.GetEndpointAddress();
 

@@ -29,8 +29,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
         /// </summary>
         protected override ServiceHost CreateNewHost(Type serviceType, string serviceAddress)
         {
-            System.ServiceModel.Web.WebServiceHost localHost = new WebServiceHost(serviceType, new Uri(serviceAddress));
-            return localHost;
+            return new WebServiceHost(serviceType, new Uri(serviceAddress));
         }
 
         protected override NServiceBindingInfo[] GetBindings()

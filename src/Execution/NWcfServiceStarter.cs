@@ -181,8 +181,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution
 
         protected virtual ServiceHost CreateNewHost(Type serviceType, string serviceAddress)
         {
-            System.ServiceModel.ServiceHost localHost = new ServiceHost(serviceType, new Uri(serviceAddress));
-            return localHost;
+            return new ServiceHost(serviceType, new Uri(serviceAddress));
         }
 
         protected virtual void BeforeCreateHost()

@@ -23,8 +23,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS {
         {
             // WebServiceHost is built directly, in place of base.CreateServiceHost, and the same
             // hooks and endpoint setup are then applied.
-            var host = Internal_CreateServiceHost(new WebServiceHost(serviceType, baseAddresses));
-            return (ServiceHost)host;
+            return (ServiceHost)Internal_CreateServiceHost(new WebServiceHost(serviceType, baseAddresses));
         }
 
         protected override NServiceBindingInfo[] GetBindings() {

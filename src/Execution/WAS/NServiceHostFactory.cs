@@ -119,8 +119,7 @@ namespace ZENMETRA.Platform.Services.Hosting.Execution.WAS
         /// <param name="baseAddresses">base addresses</param>
         /// <returns>configured service host</returns>
         protected override ServiceHost CreateServiceHost(Type serviceType, Uri[] baseAddresses) {
-            var host = Internal_CreateServiceHost(base.CreateServiceHost(serviceType, baseAddresses));
-            return (ServiceHost)host;
+            return (ServiceHost)Internal_CreateServiceHost(base.CreateServiceHost(serviceType, baseAddresses));
         }
 
         protected virtual NServiceBindingInfo[] GetBindings() {

@@ -73,8 +73,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         public override void RegisterService(ServiceRegistryInstanceInfo svcInfo)
         { 
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}", svcInfo);
-            string op = "POST";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "POST").Wait();
         }
         /// <summary>
         /// A 404 here means the registry no longer holds the instance, and it is raised as
@@ -83,8 +82,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         public override void DeregisterService(ServiceRegistryInstanceInfo svcInfo)
         { 
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}", svcInfo);
-            string op = "DELETE";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "DELETE").Wait();
         }
         /// <summary>
         /// An empty PUT renews the lease. A 404 raises RegistrationNotFoundException, which
@@ -93,8 +91,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         public override void SendHeartBeatFor(ServiceRegistryInstanceInfo svcInfo)
         { 
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}", svcInfo); 
-            string op = "PUT";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "PUT").Wait();
         }
         /// <summary>
         /// Gets the registered services queried by queryType from the service registry provider. Use filterData to send more specific data dependency
@@ -106,7 +103,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         {
             // The GET path sends no Accept header, so the response format is left to the registry.
             // This is why the result is parsed as XML with a fallback to the raw text.
-            string apiAddr; string op = "GET";
+            string apiAddr;
 
             // Any query type not listed here falls through to the vips lookup.
             if (queryType == ServiceRegistryQueryEnum.AllApps) apiAddr = "apps";
@@ -116,7 +113,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
             else apiAddr = "vips/{vipAddress}";
             // The template is passed unresolved; DoHttpCall fills the placeholders from
             // filterData.
-            var resultTask = DoHttpCall(filterData, apiAddr, op);
+            var resultTask = DoHttpCall(filterData, apiAddr, "GET");
             resultTask.Wait();
             var results = resultTask.Result;
             try
@@ -137,8 +134,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
             // Sets a status override on the registered instance. A 404 means the instance is not
             // registered.
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}/status?value=UP", svcInfo);
-            string op = "PUT";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "PUT").Wait();
         }
         /// <summary>
         /// Turns off service in provider (OUT_OF_SERVICE only means that service instance is being set to be instructed to stop receive request)
@@ -147,8 +143,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         public override void TurnOffServiceInstance(ServiceRegistryInstanceInfo svcInfo)
         { 
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}/status?value=OUT_OF_SERVICE", svcInfo);
-            string op = "PUT";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "PUT").Wait();
         }
         /// <summary>
         /// Updates service metadata in provider registry. The meaning of metadata is provider dependend. For example it could be usesd for providing additional meta informations for the service consumer.
@@ -160,8 +155,7 @@ namespace ZENMETRA.Platform.Services.Hosting.ServiceRegistry.Providers
         {  
             // The key and value are URL-encoded into the query string.
             string apiAddr = GetServiceRegistryApiAddr("apps/{appID}/{instanceID}/metadata?"+WebUtility.UrlEncode(key)+"="+WebUtility.UrlEncode(value), svcInfo);
-            string op = "PUT";
-            DoHttpCall(svcInfo, apiAddr, op).Wait();
+            DoHttpCall(svcInfo, apiAddr, "PUT").Wait();
         }
         public override string GetProviderName()
         {
